@@ -6,7 +6,6 @@ using System.Windows;
 using Config.Net;
 using ReactiveUI;
 using Splat;
-using DetectorControl.Hardware;
 
 namespace DetectorControl
 {
