@@ -93,6 +93,8 @@ namespace DetectorControl
                             return CalibrateLeds();
                         case DetectorControl.LedStatus.On:
                             _serialInterface.WriteProperty("B1", 9);
+                            // Writes get no reply, so the status is read back to show Off.
+                            _serialInterface.QueryProperty("B1");
                             return Observable.Return(Unit.Default);
                         default:
                         case DetectorControl.LedStatus.Calibrating:
