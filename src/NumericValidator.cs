@@ -23,10 +23,10 @@ namespace DetectorControl
             string validString = emptyStringAcceptable ? string.Empty : validValue.ToString(CultureInfo.InvariantCulture);
             ValidValues = observableString.Select(str =>
             {
-                // TryParse writes into the captured validValue, so a failed parse resets it to 0
-                // and coercion then runs on 0.
-                if (double.TryParse(str, style, CultureInfo.InvariantCulture, out validValue)) // Was TextBox value a valid number?
+                // TryParse writes into a local, so a failed parse keeps the last valid number.
+                if (double.TryParse(str, style, CultureInfo.InvariantCulture, out double parsedValue)) // Was TextBox value a valid number?
                 {
+                    validValue = parsedValue;
                     (double coercedValue, bool coercive) logicResult = coerceLogic(validValue);
                     // A coerced number replaces the typed text so the box shows what is actually
                     // used.
@@ -42,7 +42,7 @@ namespace DetectorControl
                 }
                 else if (str == string.Empty)
                 {
-                    validValue = coerceLogic(validValue).coercedValue; // TextBox is empty. Set result to 0.
+                    validValue = coerceLogic(0).coercedValue; // TextBox is empty. Set result to 0.
                     validString = emptyStringAcceptable ? string.Empty : validValue.ToString(CultureInfo.InvariantCulture);
                 }
                 return (validString, validValue);
