@@ -70,9 +70,8 @@ namespace DetectorControl
 				RefCount();
 
             #region Points
-            // A clear event injects a sentinel with time -1, which the filter at -0.5 drops before
-            // it reaches the list. Each real reading replaces the list contents, so the list holds
-            // only the latest point.
+            // A clear event injects a sentinel with time -1, which empties the list. Each real
+            // reading is appended to it.
             Points = ObservableChangeSet.
                 Create<DataPoint>(list =>
                     clearEvent.
@@ -89,11 +88,12 @@ namespace DetectorControl
 
                             return (time, channel);
                         })).
-                    Where(t => t.Item1 > -0.5).
                     Subscribe(data =>
                     {
-                        list.Clear();
-                        list.Add(data);
+                        if (data.Item1 < -0.5)
+                            list.Clear();
+                        else
+                            list.Add(data);
                     })).
                 AsObservableList();
             #endregion
@@ -101,7 +101,8 @@ namespace DetectorControl
             #region WindowMin/Max
             // Before Start runs, the window is simply [0, size]. After that it follows the elapsed
             // time, for example with size 20 and elapsed 30 it is [10, 30.1]. The end point is
-            // padded by half a percent of the size.
+            // padded by half a percent of the size. Replay(1) hands the latest window to both
+            // properties, also to the one that subscribes after the first window is sent.
             var windowSizes = windowSizeEvent.
                 TakeUntil(StartCommand).
                 Select(size => (0.0, size)).
@@ -110,7 +111,7 @@ namespace DetectorControl
                     CombineLatest(timeIntervals).
                     Select(sizes => sizes.Item1 > sizes.Item2 ? (0.0, sizes.Item1) : (sizes.Item2 - sizes.Item1, sizes.Item2 + 0.005 * sizes.Item1))).
                 DistinctUntilChanged().
-                Publish().
+                Replay(1).
                 RefCount();
 
             windowSizes.
@@ -182,8 +183,9 @@ namespace DetectorControl
 
             await Task.WhenAll(tasks);
 
-            // CreateFromDirectory throws if the target zip already exists. In that case the
-            // temporary folder is left in place.
+            // CreateFromDirectory throws if the target zip already exists, so the file that the
+            // dialog agreed to replace is deleted first.
+            File.Delete(saveFileDialog.FileName);
             ZipFile.CreateFromDirectory(tempDirectory, saveFileDialog.FileName);
 
             Directory.Delete(tempDirectory, true);

@@ -35,7 +35,7 @@ namespace DetectorControl
             public DataPointMap()
             {
                 Map(m => m.Item1).Index(0).Name("Time (min)");
-                Map(m => m.Item2).Index(1).Name("Absorbance (μAU)");
+                Map(m => m.Item2).Index(1).Name("Absorbance (mAU)");
             }
         }
     }
