@@ -1,7 +1,6 @@
 // Stand-in for the Config.Net package (not served here): only what the program calls.
 // Build() returns an implementation of the settings interface whose getters read a JSON file,
 // falling back to each property's [DefaultValue], and whose setters write the file back.
-using System;
 using System.ComponentModel;
 using System.IO;
 using System.Reflection;
@@ -52,10 +51,7 @@ namespace Config.Net
                 if (values[name] is JsonNode value)
                     return value.Deserialize(property.PropertyType);
             }
-            var defaultValue = property.GetCustomAttribute<DefaultValueAttribute>();
-            if (defaultValue != null)
-                return defaultValue.Value;
-            return property.PropertyType.IsValueType ? Activator.CreateInstance(property.PropertyType) : null;
+            return property.GetCustomAttribute<DefaultValueAttribute>().Value;
         }
     }
 }
