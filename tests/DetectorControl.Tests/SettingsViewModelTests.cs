@@ -13,15 +13,15 @@ namespace DetectorControl.Tests
 
         /// <summary>
         /// Activates the view model as the settings view does, which calibrates the LEDs, and waits
-        /// until that calibration has turned them on.
+        /// until that calibration ends as CalibrateLeds does: at the first On after the status it
+        /// started from.
         /// </summary>
         private async Task<IDisposable> ActivateAsync()
         {
-            var calibrated = Services.First(
-                viewModel.WhenAnyValue(x => x.LedStatus).SkipWhile(status => status != "Calibrating"),
-                status => status == "On");
+            var calibrated = Services.First(Services.Detector.LedStatus.Skip(1), status => status == LedStatus.On);
             var activation = viewModel.Activator.Activate();
             await calibrated;
+            await Services.First(viewModel.WhenAnyValue(x => x.LedStatus), status => status == "On");
             return activation;
         }
 
