@@ -113,8 +113,7 @@ namespace DetectorControl
         public void WriteProperty(string name, string value)
         {
             Scheduler.Schedule(this._writeLoop,
-                () => Scheduler.Schedule(this._writeLoop,
-                                         () => this._serialPort.WriteLine(">1 " + name + "/" + "\"" + value + "\"")));
+                () => this._serialPort.WriteLine(">1 " + name + "/" + "\"" + value + "\""));
         }
 
         public void QueryProperty(string name)
@@ -149,8 +148,10 @@ namespace DetectorControl
 
         public void Dispose()
         {
-            this._serialPort?.Dispose();
+            // The write loop ends first, so writes still queued are dropped instead of reaching the
+            // disposed port.
             this._writeLoop?.Dispose();
+            this._serialPort?.Dispose();
         }
     }
 }
