@@ -56,7 +56,7 @@ public partial class AppView : ReactiveWindow<AppViewModel>
 
         this.WhenActivated(disposer =>
         {
-            var exportCommand = ReactiveCommand.Create(
+            var screenshotCommand = ReactiveCommand.Create(
             () =>
             {
                 var sfd = new Microsoft.Win32.SaveFileDialog()
@@ -73,12 +73,12 @@ public partial class AppView : ReactiveWindow<AppViewModel>
             },
             this.ViewModel.StartCommand.IsExecuting);
 
-            this.ScreenshotButton.Command = exportCommand;
+            this.ScreenshotButton.Command = screenshotCommand;
 
             var checkboxes = new CheckBox[] { this.RedCheckBox, this.GreenCheckBox, this.BlueCheckBox, this.UVCheckBox, };
             // The ids line up with the checkboxes and colours by position. Subtracting one gives
-            // the index into the name list passed at line 71. For example, Red is id 4, which is
-            // index 3, which is "Red" in that list.
+            // the index into the name list passed to the view model above. For example, Red is id
+            // 4, which is index 3, which is "Red" in that list.
             var channelIds = new[] { 4, 1, 3, 2 };
             var colors = new[]
             {
@@ -168,7 +168,7 @@ public partial class AppView : ReactiveWindow<AppViewModel>
             });
 
             // Screenshot action
-            exportCommand
+            screenshotCommand
                 .Where(fileName => fileName != string.Empty)
                 .Subscribe(fileName =>
                 {

@@ -166,14 +166,14 @@ namespace DetectorControl
                         {
                             // This takes a single snapshot of the list as it is at that moment,
                             // keeping the time and this channel's value.
-                            var position = await Points.
+                            var channelPoints = await Points.
                                 Connect().
                                 Transform(points => (points.Item1, points.Item2[channel])).
                                 ToCollection().
                                 FirstAsync().
                                 ToTask();
 
-                            new CsvExporter(position).
+                            new CsvExporter(channelPoints).
                                 Export(streamWriter);
                         }
 

@@ -46,14 +46,14 @@ namespace DetectorControl
                 .ToPropertyEx(this, x => x.LedStatus, scheduler:RxApp.MainThreadScheduler);
            // Both commands are disabled while calibration runs; the check is moved to the UI
            // thread because the LED status may arrive from the serial thread.
-           var canTogggleOrCalibrate = this.DetectorInterface
+           var canToggleOrCalibrate = this.DetectorInterface
                 .LedStatus
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Select(status => status != DetectorControl.LedStatus.Calibrating);
             this.CalibrateCommand = ReactiveCommand.CreateFromObservable(
-                () => this.DetectorInterface.CalibrateLeds(), canTogggleOrCalibrate);
+                () => this.DetectorInterface.CalibrateLeds(), canToggleOrCalibrate);
             this.ToggleCommand = ReactiveCommand.CreateFromObservable(
-                () => this.DetectorInterface.ToggleLeds(), canTogggleOrCalibrate);
+                () => this.DetectorInterface.ToggleLeds(), canToggleOrCalibrate);
             this.SetWindowSizeCommand = ReactiveCommand.Create<double>(() =>
             {
                 // A window size of 0 is stored as 1 and the box shows "1".
