@@ -16,7 +16,7 @@ namespace DetectorControl
     {
         public App() : base()
         {
-            ReactiveUI.DependencyResolverMixins.RegisterViewsForViewModels(Splat.Locator.CurrentMutable, Assembly.GetCallingAssembly());
+            Splat.Locator.CurrentMutable.RegisterViewsForViewModels(Assembly.GetCallingAssembly());
             // All resolvers share one hardware connection, built on first request.
             Splat.Locator.CurrentMutable.RegisterLazySingleton(() => new DetectorInterface(), typeof(IDetectorInterface));
             // Lazy, so the data folder is created only when the settings are first resolved, not

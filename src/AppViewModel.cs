@@ -22,8 +22,6 @@ namespace DetectorControl
     public class AppViewModel : ViewModelBase
     {
         private readonly IReadOnlyList<string> _channelNames;
-        private readonly double dt;
-        private readonly double du;
 
         public AppViewModel(
             IObservable<Unit> clearEvent,
@@ -82,12 +80,7 @@ namespace DetectorControl
                             timeIntervals.StartWith(0),
                             (channel, time) =>
                             (channel, time)).
-                        Select(data =>
-                        {
-                            var (channel, time) = data;
-
-                            return (time, channel);
-                        })).
+                        Select(data => (data.time, data.channel))).
                     Subscribe(data =>
                     {
                         if (data.Item1 < -0.5)

@@ -92,7 +92,7 @@ namespace DetectorControl
         {
             // All writes go through one event-loop thread, so commands reach the port in call
             // order and never overlap.
-            Scheduler.Schedule(this._writeLoop, () => this._serialPort.WriteLine($">1 {name}={value}"));
+            this._writeLoop.Schedule(() => this._serialPort.WriteLine($">1 {name}={value}"));
         }
 
         /// <summary>
@@ -100,7 +100,7 @@ namespace DetectorControl
         /// </summary>
         public void WriteProperty(string name, double value)
         {
-            Scheduler.Schedule(this._writeLoop,
+            this._writeLoop.Schedule(
                 () =>
                 {
                     // Example: 2.5 is sent as 3 and -2.5 as -3.
@@ -112,13 +112,13 @@ namespace DetectorControl
 
         public void WriteProperty(string name, string value)
         {
-            Scheduler.Schedule(this._writeLoop,
+            this._writeLoop.Schedule(
                 () => this._serialPort.WriteLine(">1 " + name + "/" + "\"" + value + "\""));
         }
 
         public void QueryProperty(string name)
         {
-            Scheduler.Schedule(this._writeLoop, () => this._serialPort.WriteLine(">1 " + name + "?"));
+            this._writeLoop.Schedule(() => this._serialPort.WriteLine(">1 " + name + "?"));
         }
 
         private static SerialDatum ToSerialDatum(string dataString)
