@@ -5,7 +5,9 @@ Opens a pseudo-terminal, prints the path of its serial end, and answers there as
 detector does, in the protocol that SerialInterface and DetectorInterface use: messages
 end with CR; ">1 NAME?" queries, ">1 NAME=VALUE" writes (no reply); replies start "<1 ".
   A0#  identity: <1 A0#"Decector"
-  B1   LEDs: 9999 off, 2222 while calibrating, 1000 on; B1=0 calibrates, B1=9 turns off
+  B1   LEDs: 9999 off, 2222 while calibrating, 1000 on; B1=0 calibrates, B1=9 turns off.
+       A calibration lasts 0.5 s and until a status query has seen it, so that a poll that
+       runs late still shows it
   B2   frames made since the last query, five per 250 ms, "INDEX@A,B,C,D" joined by ';',
        where channel k (0..3) reads (k+1)*1000 + INDEX; "none" while the LEDs are off
 """
@@ -25,13 +27,14 @@ OFF, CALIBRATING, ON = 9999, 2222, 1000
 class Detector:
     def __init__(self):
         self.calibrated_at = None  # None: off; else the time the LEDs are on
+        self.calibration_seen = False
         self.frame_index = 0
         self.last_data_query = time.monotonic()
 
     def leds(self):
         if self.calibrated_at is None:
             return OFF
-        return ON if time.monotonic() >= self.calibrated_at else CALIBRATING
+        return ON if time.monotonic() >= self.calibrated_at and self.calibration_seen else CALIBRATING
 
     def frames(self):
         now = time.monotonic()
@@ -51,9 +54,12 @@ class Detector:
         if message == ">1 A0#":
             return '<1 A0#"%s"' % NAME
         if message == ">1 B1?":
-            return "<1 B1=%d" % self.leds()
+            leds = self.leds()
+            self.calibration_seen = True
+            return "<1 B1=%d" % leds
         if message == ">1 B1=0":
             self.calibrated_at = time.monotonic() + CALIBRATION_SECONDS
+            self.calibration_seen = False
         elif message == ">1 B1=9":
             self.calibrated_at = None
         elif message == ">1 B2?":

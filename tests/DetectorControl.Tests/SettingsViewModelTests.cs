@@ -14,14 +14,18 @@ namespace DetectorControl.Tests
         /// <summary>
         /// Activates the view model as the settings view does, which calibrates the LEDs, and waits
         /// until that calibration ends as CalibrateLeds does: at the first On after the status it
-        /// started from.
+        /// started from. Each wait is set up before the step it waits for: the view model's status
+        /// may change on the serial thread between WhenAnyValue reading it and listening to it.
         /// </summary>
         private async Task<IDisposable> ActivateAsync()
         {
             var calibrated = Services.First(Services.Detector.LedStatus.Skip(1), status => status == LedStatus.On);
+            var shownOn = Services.First(
+                viewModel.WhenAnyValue(x => x.LedStatus).SkipWhile(status => status != "Calibrating"),
+                status => status == "On");
             var activation = viewModel.Activator.Activate();
             await calibrated;
-            await Services.First(viewModel.WhenAnyValue(x => x.LedStatus), status => status == "On");
+            await shownOn;
             return activation;
         }
 
@@ -32,8 +36,9 @@ namespace DetectorControl.Tests
         /// </summary>
         private async Task ToggleOffAsync()
         {
+            var shownOff = Services.First(viewModel.WhenAnyValue(x => x.LedStatus), status => status == "Off");
             await viewModel.ToggleCommand.Execute().Timeout(Services.Bound);
-            await Services.First(viewModel.WhenAnyValue(x => x.LedStatus), status => status == "Off");
+            await shownOff;
             await Services.First(viewModel.ToggleCommand.CanExecute, enabled => enabled);
         }
 
@@ -48,8 +53,9 @@ namespace DetectorControl.Tests
                 using (viewModel.WhenAnyValue(x => x.LedStatus).Subscribe(statuses.Add))
                 using (viewModel.ToggleCommand.CanExecute.Subscribe(toggleEnabled.Add))
                 {
+                    var shownOn = Services.First(viewModel.WhenAnyValue(x => x.LedStatus), status => status == "On");
                     await viewModel.CalibrateCommand.Execute().Timeout(Services.Bound);
-                    await Services.First(viewModel.WhenAnyValue(x => x.LedStatus), status => status == "On");
+                    await shownOn;
                     await Services.First(viewModel.ToggleCommand.CanExecute, enabled => enabled);
                 }
 
@@ -68,8 +74,9 @@ namespace DetectorControl.Tests
                 var statuses = new List<string>();
                 using (viewModel.WhenAnyValue(x => x.LedStatus).Subscribe(statuses.Add))
                 {
+                    var shownOn = Services.First(viewModel.WhenAnyValue(x => x.LedStatus), status => status == "On");
                     await viewModel.ToggleCommand.Execute().Timeout(Services.Bound);
-                    await Services.First(viewModel.WhenAnyValue(x => x.LedStatus), status => status == "On");
+                    await shownOn;
                 }
 
                 Assert.Equal(new[] { "Off", "Calibrating", "On" }, statuses);
